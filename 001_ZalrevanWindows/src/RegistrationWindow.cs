@@ -299,7 +299,7 @@ internal sealed class RegistrationWindow : Window
             busy = true; Update(); Report(status, "Sending a new code…");
             try
             {
-                await send(address, false);
+                await send(address, true);
                 if (closed) return;
                 // The cooldown restarts only after a send succeeds. A failed resend can be retried
                 // right away.
