@@ -49,5 +49,5 @@ app.MapDelete("/api/v1/session", (HttpRequest request) =>
 });
 app.Run();
 
-record SignupRequest(string? Email, bool Resend);
+record SignupRequest(string? Email);
 record VerifyRequest(string? Email, string? Code, string? Password);
