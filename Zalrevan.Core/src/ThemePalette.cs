@@ -7,10 +7,10 @@ public static class ThemePalette
 {
     public static IReadOnlyDictionary<string, string> Load(string choice)
     {
-        using var result = typeof(ThemePalette).Assembly.GetManifestResourceStream(
+        using var stream = typeof(ThemePalette).Assembly.GetManifestResourceStream(
             "ForestTokens.json") ??
             throw new InvalidOperationException("Embedded Forest tokens are missing.");
-        using var json=JsonDocument.Parse(result);
+        using var json=JsonDocument.Parse(stream);
         var themes=json.RootElement.GetProperty("themes");
         // Any choice other than "light", including null or an unknown value, falls back to the
         // dark palette.

@@ -76,8 +76,8 @@ public sealed class TunnelConfiguration
         {
             // The relay path needs an IPv4 literal even when the endpoint passed the hostname
             // checks above.
-            if(!IPAddress.TryParse(Endpoint,out var unlockEndpoint)
-                || unlockEndpoint.AddressFamily!=AddressFamily.InterNetwork)
+            if(!IPAddress.TryParse(Endpoint,out var relayEndpoint)
+                || relayEndpoint.AddressFamily!=AddressFamily.InterNetwork)
                 throw new SafeFailure("HTTPS relay needs an IPv4 server address. Use the standard connection.");
         }
         if(Relay)
