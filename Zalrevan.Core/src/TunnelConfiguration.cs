@@ -94,7 +94,7 @@ public sealed class TunnelConfiguration
         else ApprovedGateways.Require(GatewayCode,Endpoint,Port,gateways);
         // In relay mode WireGuard talks to the local relay on port 51821, so the real server port
         // is not used here.
-        var peerEndpoint=Relay?$"127.0.0.1:{51821}":$"{endpointHost}:{Port}";
+        var peerEndpoint=Relay?$"127.0.0.1:{RelayPolicy.LocalPort}":$"{endpointHost}:{Port}";
         var allowedRoutes=Relay?"0.0.0.0/1, 128.0.0.0/1, ::/1, 8000::/1":"0.0.0.0/0, ::/0";
         // The interface address is always written back as /32, whether or not the service sent a
         // prefix.

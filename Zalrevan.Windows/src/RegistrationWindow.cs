@@ -102,7 +102,7 @@ internal sealed class RegistrationWindow : Window
     private void ShowStep(int step)
     {
         // step is 1-based and must be 1 or 2, because it indexes Steps directly.
-        compactStep.Text = $"Step {step} of 2: {Steps[step - 1]}";
+        compactStep.Text = $"Step {step} of {Steps.Length}: {Steps[step - 1]}";
         stepList.Children.Clear();
         for (int i = 1; i <= Steps.Length; i++)
         {
@@ -122,7 +122,7 @@ internal sealed class RegistrationWindow : Window
             text.SetResourceReference(TextBlock.ForegroundProperty, current ? "Text" : "Muted");
             // Screen readers get the position and state of each step, because the marker's colour
             // and check mark are visual only.
-            AutomationProperties.SetName(text, $"Step {i} of 2, {Steps[i - 1]}, {(complete ? "completed" : current ? "current step" : "not started")}");
+            AutomationProperties.SetName(text, $"Step {i} of {Steps.Length}, {Steps[i - 1]}, {(complete ? "completed" : current ? "current step" : "not started")}");
             AutomationProperties.SetAutomationId(text, $"SignupStep{i}");
             DockPanel row = new() { Margin = new Thickness(0, 0, 0, 14) };
             DockPanel.SetDock(marker, Dock.Left);
